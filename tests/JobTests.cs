@@ -43,8 +43,7 @@ public sealed class JobTests
         {
             Assert.Equal(0, machine.Install().ExitCode);
 
-            Result result = machine.SupportSetup(
-                "uninstall", "--service-name", "RustDesk", "--protocol", "galtetor-support");
+            Result result = machine.Uninstall();
 
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("GalteTor-managed support components removed.", result.Output);
@@ -98,10 +97,8 @@ public sealed class JobTests
         {
             Assert.Equal(0, machine.Install().ExitCode);
             Assert.Equal(0, machine.Sc("stop", "RustDesk").ExitCode);
-            string unreadable = Path.Combine(machine.Folder, "unreadable.msi");
-            File.WriteAllText(unreadable, "not a package");
 
-            Assert.Equal(0, machine.Install(unreadable).ExitCode);
+            Assert.Equal(0, machine.Install(machine.UnreadablePackage()).ExitCode);
             Assert.Contains("RUNNING", machine.Sc("query", "RustDesk").Output);
         }
     }
@@ -127,8 +124,7 @@ public sealed class JobTests
         {
             machine.SetValue(Protocol + @"\shell\open\command", "", "\"/opt/other/app.exe\" open \"%1\"");
 
-            Result result = machine.SupportSetup(
-                "uninstall", "--service-name", "RustDesk", "--protocol", "galtetor-support");
+            Result result = machine.Uninstall();
 
             Assert.Equal(0, result.ExitCode);
             Assert.Equal("\"/opt/other/app.exe\" open \"%1\"",
@@ -156,9 +152,7 @@ public sealed class JobTests
             Result missing = machine.SupportSetup("install", "--service-name", "RustDesk");
             Result wrongName = machine.SupportSetup("install", "--service-name", "GalteTorSupport");
             Result noPackage = machine.Install(Path.Combine(machine.Folder, "missing.msi"));
-            string unreadable = Path.Combine(machine.Folder, "unreadable.msi");
-            File.WriteAllText(unreadable, "not a package");
-            Result failedPackage = machine.Install(unreadable);
+            Result failedPackage = machine.Install(machine.UnreadablePackage());
 
             Assert.Equal(1, missing.ExitCode);
             Assert.Contains("Missing --client.", missing.Error);

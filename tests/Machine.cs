@@ -48,6 +48,20 @@ public sealed class Machine : IDisposable
             "--relay-server", "relay.example.test", "--public-key", "PUBLICKEY=");
     }
 
+    public Result Uninstall()
+    {
+        return SupportSetup(
+            "uninstall", "--service-name", "RustDesk", "--protocol", "galtetor-support");
+    }
+
+    // A file passed as --client that msiexec can't open.
+    public string UnreadablePackage()
+    {
+        string package = Path.Combine(Folder, "unreadable.msi");
+        File.WriteAllText(package, "not a package");
+        return package;
+    }
+
     // A value of a key under HKEY_LOCAL_MACHINE, as Mono stores it; null when there is none.
     public string Value(string key, string name)
     {
